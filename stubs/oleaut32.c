@@ -136,6 +136,7 @@ static long Entry( const unsigned char *data, long len, long root, long dir, con
 /* Reads the attributes from the MSFT header at off; 0 when there is no type library there. */
 static int ReadAttr( const unsigned char *data, long len, long off, LibAttr *attr )
 {
+    uint32_t varflags = Get( data, len, off + 20, 4 );
     long dir;
     long guid;
 
@@ -143,7 +144,7 @@ static int ReadAttr( const unsigned char *data, long len, long off, LibAttr *att
     {
         return 0;
     } // if
-    dir = off + 0x54 + ( ( Get( data, len, off + 20, 4 ) & 0x100 ) ? 4 : 0 ) + 4L * Get( data, len, off + 32, 4 );
+    dir = off + 0x54 + ( ( varflags & 0x100 ) ? 4 : 0 ) + 4L * Get( data, len, off + 32, 4 );
     guid = off + Get( data, len, dir + 5 * 16, 4 ) + ( long )Get( data, len, off + 8, 4 );
     if( dir + 6 * 16 > len || guid + 16 > len )
     {
@@ -151,7 +152,7 @@ static int ReadAttr( const unsigned char *data, long len, long off, LibAttr *att
     } // if
     memcpy( attr->guid, data + guid, 16 );
     attr->lcid = Get( data, len, off + 12, 4 );
-    attr->syskind = Get( data, len, off + 20, 4 ) & 0x0F;
+    attr->syskind = varflags & 0x0F;
     attr->major = Get( data, len, off + 24, 2 );
     attr->minor = Get( data, len, off + 26, 2 );
     attr->flags = Get( data, len, off + 28, 2 );
@@ -238,6 +239,11 @@ static int Rewrite( const char *key, const char *path )
     return ( file != NULL && fclose( file ) == 0 ) ? dropped : -1;
 } // Rewrite
 
+static uint32_t AddRef( TypeLib *self )
+{
+    return ++self->refs;
+} // AddRef
+
 static int QueryInterface( TypeLib *self, const unsigned char *iid, void **object )
 {
     static const unsigned char tail[] = { 0, 0, 0, 0, 0xC0, 0, 0, 0, 0, 0, 0, 0x46 };
@@ -249,14 +255,9 @@ static int QueryInterface( TypeLib *self, const unsigned char *iid, void **objec
         return E_NOINTERFACE;
     } // if
     *object = self;
-    self->refs++;
+    AddRef( self );
     return 0;
 } // QueryInterface
-
-static uint32_t AddRef( TypeLib *self )
-{
-    return ++self->refs;
-} // AddRef
 
 static uint32_t Release( TypeLib *self )
 {

@@ -72,7 +72,7 @@ namespace Tornetec.Common.Tools
             // Both paths set msg on every return, so it is never null when printed below.
             ExitCodes exitCode = DoRegister ? Register( out msg ) : Unregister( out msg );
             // Failures go to stderr even with Quiet set; Quiet only hides the success message.
-            if( exitCode != 0 )
+            if( exitCode != ExitCodes.Success )
             {
                 Console.Error.WriteLine( msg );
             }

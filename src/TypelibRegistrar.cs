@@ -110,7 +110,7 @@ namespace Tornetec.Common.Tools
                     else
                     {
                         throw new CommandLineException( string.Format( "Invalid filename '{0}'", sArg ) );
-                    } // try
+                    } // if
                 }
                 else
                 {
@@ -140,7 +140,7 @@ namespace Tornetec.Common.Tools
                             {
                                 throw
                                     new CommandLineException( "Expected an integer value as parameter for -n" );
-                            } // try
+                            } // if
                         } // if
                         break;
                     case "u":

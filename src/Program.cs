@@ -15,10 +15,9 @@ namespace Tornetec.Common.Tools
         public static int Main( string[] args )
         {
             ExitCodes exitCode = ExitCodes.Success;
-            AppDomain currDomain = AppDomain.CurrentDomain;
             // Subscribed before any work so that any exception not caught below is still logged to
             // the temp file rather than lost.
-            currDomain.UnhandledException += HandleUnknownException;
+            AppDomain.CurrentDomain.UnhandledException += HandleUnknownException;
 
             try
             {

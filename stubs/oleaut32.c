@@ -18,6 +18,7 @@
 #define E_NOINTERFACE ( int )0x80004002
 #define TYPE_E_REGISTRYACCESS ( int )0x8002801C
 #define TYPE_E_CANTLOADLIBRARY ( int )0x80029C4A
+#define REGKIND_REGISTER 1
 
 /* Laid out as System.Runtime.InteropServices.ComTypes.TYPELIBATTR. */
 typedef struct
@@ -313,7 +314,7 @@ int LoadTypeLibEx( char *path16, int regkind, TypeLib **typeLib )
     {
         hr = TYPE_E_CANTLOADLIBRARY;
     }
-    else if( regkind == 1 )
+    else if( regkind == REGKIND_REGISTER )
     {
         Key( key, lib->attr.guid, lib->attr.major, lib->attr.minor, lib->attr.lcid, lib->attr.syskind );
         hr = ( Rewrite( key, path ) < 0 ) ? TYPE_E_REGISTRYACCESS : 0;
